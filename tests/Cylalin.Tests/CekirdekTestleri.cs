@@ -10,7 +10,7 @@ namespace Cylalin.Tests
 {
     public class CekirdekTestleri
     {
-        static byte[] RastgeleVeri(int boy, int tohum)
+        internal static byte[] RastgeleVeri(int boy, int tohum)
         {
             byte[] b = new byte[boy];
             new Random(tohum).NextBytes(b);

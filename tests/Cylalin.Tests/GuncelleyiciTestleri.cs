@@ -21,11 +21,9 @@ namespace Cylalin.Tests
 
         void Yaz(string rel, int boy, int tohum)
         {
-            byte[] b = new byte[boy];
-            new Random(tohum).NextBytes(b);
             string yol = Path.Combine(Kaynak, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(yol));
-            File.WriteAllBytes(yol, b);
+            File.WriteAllBytes(yol, CekirdekTestleri.RastgeleVeri(boy, tohum));
         }
 
         // ilk surum: kucuk exe, 4 MB'lik veri, bos dosya

@@ -51,8 +51,7 @@ namespace Cylalin.Tests
             // tasima: exe, _Data ve index kayitlari yeni ada gecer
             Yaz("a/CylalinRPG.exe");
             Yaz("a/CylalinRPG_Data/x.dat");
-            Yaz("a/.yama/index.txt");
-            File.WriteAllText(Path.Combine(kok, "a/.yama/index.txt"), "CylalinRPG.exe|1|2|h1\nCylalinRPG_Data/x.dat|1|2|h2\n");
+            File.WriteAllText(Yaz("a/.yama/index.txt"), "CylalinRPG.exe|1|2|h1\nCylalinRPG_Data/x.dat|1|2|h2\n");
             string a = Path.Combine(kok, "a");
             Assert.NotNull(LauncherGoc.OyunAdiniDegistir(a, "ALAZ.exe", null));
             Assert.True(Var("a/ALAZ.exe") && Var("a/ALAZ_Data/x.dat"));

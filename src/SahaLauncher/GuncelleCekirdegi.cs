@@ -480,6 +480,8 @@ namespace Cylalin.Patch
                     }
                     long rangeStart = groupStart;
                     List<ChunkLoc> group = locs.GetRange(i, j - i + 1);
+                    // parcalar arasindaki bosluklar da indirilir: toplama ekle
+                    total += end - groupStart - group.Sum(c => c.Packed);
 
                     DownloadRange(packUrl, groupStart, end - 1,
                         delegate(byte[] data)

@@ -478,7 +478,6 @@ namespace Cylalin.Patch
                         j++;
                         end = Math.Max(end, locs[j].Offset + locs[j].Packed);
                     }
-                    long rangeStart = groupStart;
                     List<ChunkLoc> group = locs.GetRange(i, j - i + 1);
                     // parcalar arasindaki bosluklar da indirilir: toplama ekle
                     total += end - groupStart - group.Sum(c => c.Packed);
@@ -488,7 +487,7 @@ namespace Cylalin.Patch
                         {
                             foreach (ChunkLoc c in group)
                             {
-                                int relOff = (int)(c.Offset - rangeStart);
+                                int relOff = (int)(c.Offset - groupStart);
                                 byte[] raw = Chunker.Inflate(data, relOff, c.Packed, c.Raw);
                                 if (HashBytes(raw) != c.Hash)
                                     throw new IOException("Bozuk parca: " + c.Hash.Substring(0, 8));
@@ -503,7 +502,7 @@ namespace Cylalin.Patch
                             SetStatus("Güncelleme indiriliyor…",
                                 string.Format("{0:0.0} / {1:0.0} MB   ({2:0.0} MB/sn, kalan ~{3})",
                                     (done + got) / 1048576.0, total / 1048576.0, speed / 1048576.0, Eta(eta)),
-                                0.10 + 0.80 * (done + got) / Math.Max(1.0, (double)total));
+                                0.10 + 0.80 * (done + got) / Math.Max(1.0, total));
                         });
                     done += end - groupStart;
                     i = j + 1;
@@ -558,8 +557,7 @@ namespace Cylalin.Patch
                 {
                     foreach (FileStream fsA in srcFs.Values) fsA.Dispose();
                 }
-                string h2 = Manifest.FileHash(tmp);
-                if (h2 != f.Hash) { File.Delete(tmp); throw new Exception("Dosya dogrulanamadi: " + f.Path); }
+                if (Manifest.FileHash(tmp) != f.Hash) { File.Delete(tmp); throw new Exception("Dosya dogrulanamadi: " + f.Path); }
                 if (File.Exists(lp))
                 {
                     HashSet<string> keep = new HashSet<string>();

@@ -87,8 +87,8 @@ namespace Cylalin.Launcher
                 File.Move(eskiExe, yeniDotExe);
                 sb.Append("CylalinRPG.exe -> " + yeniAd + ".exe; ");
             }
-            int x = IndexTasi(oyunDir, yeniAd);
-            if (x > 0) sb.Append("index: " + x + " kayit yeni yola tasindi; ");
+            int kayit = IndexTasi(oyunDir, yeniAd);
+            if (kayit > 0) sb.Append("index: " + kayit + " kayit yeni yola tasindi; ");
             return sb.Length > 0 ? "oyun adi: " + sb.ToString().TrimEnd(' ', ';') : null;
         }
 
@@ -138,11 +138,11 @@ namespace Cylalin.Launcher
             {
                 int k = s.IndexOf('|');
                 if (k <= 0) { yeniler.Add(s); continue; }
-                string p1 = s.Substring(0, k);
+                string kayitYolu = s.Substring(0, k);
                 string hedef = null;
-                if (p1 == "CylalinRPG.exe") hedef = yeniAd + ".exe";
-                else if (p1.StartsWith(EskiOyunAdi + "_Data/", StringComparison.Ordinal)) hedef = yeniAd + "_Data/" + p1.Substring(EskiOyunAdi.Length + 6);
-                if (hedef != null && !mevcut.Contains(hedef) && File.Exists(Path.Combine(oyunDir, hedef.Replace('/', Path.DirectorySeparatorChar))) && !File.Exists(Path.Combine(oyunDir, p1.Replace('/', Path.DirectorySeparatorChar))))
+                if (kayitYolu == "CylalinRPG.exe") hedef = yeniAd + ".exe";
+                else if (kayitYolu.StartsWith(EskiOyunAdi + "_Data/", StringComparison.Ordinal)) hedef = yeniAd + "_Data/" + kayitYolu.Substring(EskiOyunAdi.Length + 6);
+                if (hedef != null && !mevcut.Contains(hedef) && File.Exists(Path.Combine(oyunDir, hedef.Replace('/', Path.DirectorySeparatorChar))) && !File.Exists(Path.Combine(oyunDir, kayitYolu.Replace('/', Path.DirectorySeparatorChar))))
                 {
                     yeniler.Add(hedef + s.Substring(k));
                     mevcut.Add(hedef);

@@ -426,13 +426,13 @@ namespace Cylalin.Patch
             Directory.CreateDirectory(cacheDir);
 
             // 2. Eski dosyalardan nelerin geri donulebilir olduguna bak
-            int fs_i = 0;
+            int incelenen = 0;
             foreach (FileEntry sf in stale)
             {
-                fs_i++;
+                incelenen++;
                 string lp = LocalPath(sf.Path);
                 if (!File.Exists(lp)) continue;
-                SetStatus("Eski dosyalar inceleniyor (" + fs_i + "/" + stale.Count + ")", sf.Path, 0.10);
+                SetStatus("Eski dosyalar inceleniyor (" + incelenen + "/" + stale.Count + ")", sf.Path, 0.10);
                 foreach (Chunk ch in Chunker.Split(lp, null, null))
                     if (!sourceMap.ContainsKey(ch.Hash))
                         sourceMap[ch.Hash] = Tuple.Create(lp, ch.Offset, ch.Length);
